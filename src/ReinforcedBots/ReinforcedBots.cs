@@ -2,11 +2,13 @@ using System;
 using System.Collections.Generic;
 using MelonLoader;
 using BoneLib;
-using BoneLib.BoneMenu;
 using Il2CppSLZ.Marrow;
 using Il2CppSLZ.Marrow.Pool;
 using Il2CppSLZ.Marrow.Warehouse;
 using UnityEngine;
+
+[assembly: MelonInfo(typeof(ReinforcedBots.ReinforcedBotsMod), "ReinforcedBots", "1.0.0", "zalbetor")]
+[assembly: MelonGame("Stress Level Zero", "BONELAB")]
 
 namespace ReinforcedBots
 {
@@ -124,13 +126,13 @@ namespace ReinforcedBots
                 try
                 {
                     if (isSmart) { var sb = new AtlasBot(root, _advBrain, 0, true); _bots[id] = sb; _smart.Add(id); Squads.Add(sb); }
-                    else if (isSpot) _bots[id] = new SpotBot(root, _spotBrain);
+                    else if (isSpot) _bots[id] = new IzhBot(root, _spotBrain);
                     else if (isIzh) _bots[id] = new IzhBot(root, _izhBrain);
                     else if (isG1) _bots[id] = new AtlasBot(root, _g1Brain, 1.1f, true, true);
                     else _bots[id] = isAtlas
                         ? (IBot)new AtlasBot(root, _atlasBrain, _atlasSpeed.Value)
                         : isAdv ? (IBot)new AtlasBot(root, _advBrain, _atlasSpeed.Value, true)
-                        : isBull ? (IBot)new BullBot(root, _bullBrain)
+                        : isBull ? (IBot)new IzhBot(root, _bullBrain)
                         : new DroneBot(root, _droneBrain);
                     _wasActive[id] = true;
                     LoggerInstance.Msg((isG1 ? "G1" : isIzh ? "Izhevsk walker" : isSpot ? "Spot" : isSmart ? "Smart Advanced Atlas" : isAtlas ? "Atlas" : isAdv ? "Advanced Atlas" : isBull ? "BullCrab" : "Heavy Drone") + " spawned: brain attached");
