@@ -46,13 +46,13 @@ namespace ReinforcedBots
                 try { if (gun != null) Squads.Gunshot(gun.transform.position); }
                 catch { }
             };
-            _atlasBrain = LoadBrain("atlas_brain.bin", 227, 30);
-            _bullBrain = LoadBrain("bull_brain.bin", 200, 20);
-            _droneBrain = LoadBrain("drone_brain.bin", 50, 12);
-            _g1Brain = LoadBrain("g1_brain.bin", 232, 30);
+            _atlasBrain = LoadBrain("atlas_brain.bin", AtlasBot.Observations, AtlasBot.Actions);
+            _bullBrain = LoadBrain("bull_brain.bin", IzhBot.Observations, IzhBot.Actions);
+            _droneBrain = LoadBrain("drone_brain.bin", DroneBot.Observations, DroneBot.Actions);
+            _g1Brain = LoadBrain("g1_brain.bin", AtlasBot.MotionObservations, AtlasBot.Actions);
             _izhBrain = LoadBrain("izh_brain.bin", IzhBot.Observations, IzhBot.Actions);
-            _spotBrain = LoadBrain("spot_brain.bin", 200, 20);
-            _advBrain = LoadBrain("advatlas_brain.bin", 227, 30);
+            _spotBrain = LoadBrain("spot_brain.bin", IzhBot.Observations, IzhBot.Actions);
+            _advBrain = LoadBrain("advatlas_brain.bin", AtlasBot.Observations, AtlasBot.Actions);
         }
 
         private Brain LoadBrain(string name, int inputs, int outputs)
@@ -94,7 +94,7 @@ namespace ReinforcedBots
         public override void OnUpdate()
         {
             // keep the squad steering current between ticks
-            try { Squads.Update(UnityEngine.Time.deltaTime); }
+            try { Squads.Update(Time.deltaTime); }
             catch (Exception e) { LoggerInstance.Warning("squads: " + e.Message); }
             if ((_atlasBrain == null && _bullBrain == null && _droneBrain == null && _advBrain == null && _spotBrain == null && _izhBrain == null && _g1Brain == null) || Time.unscaledTime < _nextScan) return;
             _nextScan = Time.unscaledTime + 0.5f;
@@ -130,9 +130,9 @@ namespace ReinforcedBots
                     else if (isIzh) _bots[id] = new IzhBot(root, _izhBrain);
                     else if (isG1) _bots[id] = new AtlasBot(root, _g1Brain, 1.1f, true, true);
                     else _bots[id] = isAtlas
-                        ? (IBot)new AtlasBot(root, _atlasBrain, _atlasSpeed.Value)
-                        : isAdv ? (IBot)new AtlasBot(root, _advBrain, _atlasSpeed.Value, true)
-                        : isBull ? (IBot)new IzhBot(root, _bullBrain)
+                        ? new AtlasBot(root, _atlasBrain, _atlasSpeed.Value)
+                        : isAdv ? new AtlasBot(root, _advBrain, _atlasSpeed.Value, true)
+                        : isBull ? new IzhBot(root, _bullBrain)
                         : new DroneBot(root, _droneBrain);
                     _wasActive[id] = true;
                     LoggerInstance.Msg((isG1 ? "G1" : isIzh ? "Izhevsk walker" : isSpot ? "Spot" : isSmart ? "Smart Advanced Atlas" : isAtlas ? "Atlas" : isAdv ? "Advanced Atlas" : isBull ? "BullCrab" : "Heavy Drone") + " spawned: brain attached");
