@@ -52,10 +52,10 @@ namespace ReinforcedBots
             public float strength = 1f;
         }
 
-        // the motion clips: their length in seconds and the speed they walk at
         private const int OwnLayer = 10;       // the Atlas's own parts do not collide with it
         private const int WorldMask = ~(1 << OwnLayer);
 
+        // the motion clips: their length in seconds and the speed they walk at
         private static readonly float[] ClipDuration = { 7.9583f, 1.2917f, 0.5833f };  // stand, walk1, walk3
         private static readonly float[] ClipSpeed = { 0f, 0.9714f, 5.746f };
 
@@ -322,7 +322,7 @@ namespace ReinforcedBots
             void Q(Quaternion q) { _obs[i++] = q.x; _obs[i++] = q.y; _obs[i++] = q.z; _obs[i++] = q.w; }
 
             // everything is seen in the frame of the heading it walks along
-            Quaternion gam = Quaternion.Inverse(_frame);
+            Quaternion inv = Quaternion.Inverse(_frame);
 
             Vector3 avgVel = Vector3.zero;
             foreach (Part p in _parts) avgVel += p.rb.velocity;
@@ -332,13 +332,13 @@ namespace ReinforcedBots
 
             float groundHere = GroundBelow(pelvis, pelvis.y - 3f);
 
-            F(UnityEngine.Vector3.Distance(goalVel, avgVel));      // ObsVelError
-            V(gam * avgVel);                                 // ObsAvgVelOrient
-            V(gam * goalVel);                                // ObsTargetOrient
+            F(Vector3.Distance(goalVel, avgVel));      // ObsVelError
+            V(inv * avgVel);                                 // ObsAvgVelOrient
+            V(inv * goalVel);                                // ObsTargetOrient
 
             Q(Quaternion.FromToRotation(Torso.transform.forward, _frameFwd));   // TorsoFacing
-            V(gam * Torso.transform.up);                     // TorsoOrient
-            V(Vector3.ClampMagnitude(gam * (_target - pelvis), 30f) / 10f);   // ObsTargetPosition
+            V(inv * Torso.transform.up);                     // TorsoOrient
+            V(Vector3.ClampMagnitude(inv * (_target - pelvis), 30f) / 10f);   // ObsTargetPosition
             F(Mathf.Clamp(pelvis.y - groundHere, 0f, 3f));   // ObsGroundDist
             F(Mathf.Clamp((_head.position.y - groundHere) / StandHeight, 0f, 1.5f)); // ObsHeadHeight
 
@@ -350,12 +350,12 @@ namespace ReinforcedBots
                 p.touching = Touching(p);
 
                 F(p.touching ? 1f : 0f);
-                V(gam * p.rb.velocity);
-                V(gam * p.rb.angularVelocity);
+                V(inv * p.rb.velocity);
+                V(inv * p.rb.angularVelocity);
 
                 if (k != 0)
                 {
-                    V(gam * (p.rb.position - pelvis));
+                    V(inv * (p.rb.position - pelvis));
                     Q(p.rb.rotation);
                     F(p.strength);
                 }
@@ -419,11 +419,10 @@ namespace ReinforcedBots
                 p.joint.targetRotation = Quaternion.Euler(-x, -y, -z);
             }
 
-            float[] floats = _act;
             foreach (Part p in _parts)
             {
                 if (p.joint == null) continue;
-                float s = Mathf.Clamp(floats[a++], -1f, 1f);
+                float s = Mathf.Clamp(_act[a++], -1f, 1f);
                 SetStrength(p, (s + 1f) * 0.5f);
             }
         }
