@@ -127,8 +127,8 @@ namespace ReinforcedBots
             {
                 // a point around home, at its hover height over the ground there
                 float bear = UnityEngine.Random.Range(0f, Mathf.PI * 2);
-                float want = UnityEngine.Random.Range(5f, 15f);
-                var look = _home + new Vector3(Mathf.Cos(bear) * want, 0, Mathf.Sin(bear) * want) + Vector3.up * 10f;
+                float reach = UnityEngine.Random.Range(5f, 15f);
+                var look = _home + new Vector3(Mathf.Cos(bear) * reach, 0, Mathf.Sin(bear) * reach) + Vector3.up * 10f;
                 float there = Physics.Raycast(look, Vector3.down, out var lh, 30f, WorldMask, QueryTriggerInteraction.Ignore) ? lh.point.y : groundY;
                 _target = new Vector3(look.x, there + Hover, look.z);
                 _flying = true;

@@ -71,7 +71,7 @@ namespace ReinforcedBots
                     t = t,
                     rb = t.GetComponent<Rigidbody>(),
                     joint = t.GetComponent<ConfigurableJoint>(),
-                    colliders = (Collider[])t.GetComponents<Collider>(),
+                    colliders = t.GetComponents<Collider>(),
                     startPos = root.transform.InverseTransformPoint(pose.position),
                     startRot = Quaternion.Inverse(root.transform.rotation) * pose.rotation,
                     maxTorque = name.StartsWith("Upper") ? UpperTorque : LowerTorque
@@ -144,13 +144,13 @@ namespace ReinforcedBots
                 for (int tries = 0; tries < 10; tries++)
                 {
                     float bear = UnityEngine.Random.Range(0f, Mathf.PI * 2);
-                    float want = UnityEngine.Random.Range(5f, 16f);
-                    var look = from + new Vector3(Mathf.Cos(bear) * want, 0, Mathf.Sin(bear) * want) + Vector3.up * 2.5f;
+                    float reach = UnityEngine.Random.Range(5f, 16f);
+                    var look = from + new Vector3(Mathf.Cos(bear) * reach, 0, Mathf.Sin(bear) * reach) + Vector3.up * 2.5f;
                     if (!Physics.Raycast(look, Vector3.down, out var lh, 5f, WorldMask, QueryTriggerInteraction.Ignore)) continue;
                     if (Mathf.Abs(lh.point.y - groundY) > 0.6f) continue;            // too far up or down
-                    var away = p + Vector3.up * 0.6f;
-                    var there = lh.point + Vector3.up * 1.3f - away;
-                    if (!Physics.SphereCast(away, 0.5f, there.normalized, out _, there.magnitude, WorldMask, QueryTriggerInteraction.Ignore))
+                    var chest = p + Vector3.up * 0.6f;
+                    var there = lh.point + Vector3.up * 1.3f - chest;
+                    if (!Physics.SphereCast(chest, 0.5f, there.normalized, out _, there.magnitude, WorldMask, QueryTriggerInteraction.Ignore))
                     {
                         _target = lh.point + Vector3.up * 0.5f;
                         _walking = true;
@@ -229,12 +229,12 @@ namespace ReinforcedBots
             for (int col = 0; col < 7; col++)
             {
                 var spot = body + across * ((col - 3) * 0.4f) + ahead * ((row - 2) * 0.4f) + Vector3.up * 0.2f;
-                float z;
-                if (Physics.CheckSphere(spot, 0.03f, WorldMask, QueryTriggerInteraction.Ignore)) z = 0.5f;
+                float height;
+                if (Physics.CheckSphere(spot, 0.03f, WorldMask, QueryTriggerInteraction.Ignore)) height = 0.5f;
                 else if (Physics.Raycast(spot, Vector3.down, out var h, 4f, WorldMask, QueryTriggerInteraction.Ignore))
-                    z = Mathf.Clamp((h.point.y - body.y) / 1.6f, -1.5f, 0.5f);
-                else z = -1.5f;
-                F(z);
+                    height = Mathf.Clamp((h.point.y - body.y) / 1.6f, -1.5f, 0.5f);
+                else height = -1.5f;
+                F(height);
             }
             // and the headroom above, here and one step ahead
             for (int row = 0; row < 2; row++)
